@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+namespace UninstallAllPlugins.Tests
+{
+	// Runs the built program under Mono on the machine's own registry, /usr/share and processes;
+	// the tests share one class so that they never run in parallel.
+	public class ProgramTests : IDisposable
+	{
+		const string Tree = "SOFTWARE\\OEM\\User Experience Improvement Program";
+		const string Sibling = "SOFTWARE\\OEM\\Other";
+		static readonly RegistryKey[] Hives = { Registry.LocalMachine, Registry.CurrentUser };
+		static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OEM", "User Experience Improvement Program");
+		static readonly string LogFile = Path.Combine(Folder, "Logs", "log.txt");
+		Process ubtService;
+
+		static void Seed(int note)
+		{
+			foreach (RegistryKey hive in Hives)
+			{
+				hive.CreateSubKey(Tree).Close();
+				hive.CreateSubKey(Sibling).Close();
+			}
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Tree, true))
+				key.SetValue("UpgradeFrameworkNote", note, RegistryValueKind.DWord);
+			Directory.CreateDirectory(Path.GetDirectoryName(LogFile));
+			File.WriteAllText(LogFile, "log");
+		}
+
+		Process StartUbtService()
+		{
+			string path = Path.Combine(Path.GetTempPath(), "UBTService");
+			File.Copy("/bin/sleep", path, true);
+			return ubtService = Process.Start(path, "60");
+		}
+
+		static string Run()
+		{
+			ProcessStartInfo psi = new ProcessStartInfo("mono", "UninstallAllPlugins.exe");
+			psi.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+			psi.UseShellExecute = false;
+			psi.RedirectStandardOutput = true;
+			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+			using (Process p = Process.Start(psi))
+			{
+				string output = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				return output;
+			}
+		}
+
+		static bool Exists(RegistryKey hive, string name)
+		{
+			using (RegistryKey key = hive.OpenSubKey(name))
+				return key != null;
+		}
+
+		public void Dispose()
+		{
+			if (ubtService != null && !ubtService.HasExited)
+				ubtService.Kill();
+			foreach (RegistryKey hive in Hives)
+			{
+				hive.DeleteSubKeyTree(Tree, false);
+				hive.DeleteSubKeyTree(Sibling, false);
+			}
+			if (Directory.Exists(Folder))
+				Directory.Delete(Folder, true);
+		}
+
+		[Fact]
+		public void UpgradeNoteStopsBeforeAnything()
+		{
+			Seed(1);
+			Process process = StartUbtService();
+			Run();
+			Assert.True(Exists(Registry.LocalMachine, Tree));
+			Assert.True(Exists(Registry.CurrentUser, Tree));
+			Assert.True(File.Exists(LogFile));
+			Assert.False(process.HasExited);
+		}
+
+		[Fact]
+		public void UbtServiceIsKilled()
+		{
+			Seed(0);
+			Process process = StartUbtService();
+			Run();
+			Assert.True(process.WaitForExit(5000));
+		}
+
+		[Fact]
+		public void TreesAndFolderAreDeleted()
+		{
+			Seed(0);
+			Run();
+			foreach (RegistryKey hive in Hives)
+			{
+				Assert.False(Exists(hive, Tree));
+				Assert.True(Exists(hive, Sibling));
+			}
+			Assert.False(Directory.Exists(Folder));
+		}
+	}
+}
