@@ -34,6 +34,8 @@ namespace UninstallAllPlugins
 			// false, not true.
 			if (UbtServiceHasRemoved())
 				bNead = true;
+			if (bNead)
+				RemovePlugin();
   
 			// Registry and folder cleanup run whether or not the service is still present.
 			RemoveRegistry();

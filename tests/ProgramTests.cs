@@ -12,6 +12,9 @@ namespace UninstallAllPlugins.Tests
 	{
 		const string Tree = "SOFTWARE\\OEM\\User Experience Improvement Program";
 		const string Sibling = "SOFTWARE\\OEM\\Other";
+		const string Uninstall = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\";
+		const string Unit = "/etc/systemd/system/UEIPSvc.service";
+		static readonly string[] Codes = { "{0A1B2C3D-0000-4000-8000-000000000001}", "{0A1B2C3D-0000-4000-8000-000000000002}", "{12A718F2-2357-4D41-9E1F-18583A4745F7}" };
 		static readonly RegistryKey[] Hives = { Registry.LocalMachine, Registry.CurrentUser };
 		static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OEM", "User Experience Improvement Program");
 		static readonly string LogFile = Path.Combine(Folder, "Logs", "log.txt");
@@ -28,6 +31,16 @@ namespace UninstallAllPlugins.Tests
 				key.SetValue("UpgradeFrameworkNote", note, RegistryValueKind.DWord);
 			Directory.CreateDirectory(Path.GetDirectoryName(LogFile));
 			File.WriteAllText(LogFile, "log");
+		}
+
+		static void SeedPlugins()
+		{
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Tree + "\\Plugin\\Installed"))
+				for (int i = 0; i < Codes.Length; i++)
+				{
+					key.SetValue("Plugin" + i, Codes[i]);
+					Registry.LocalMachine.CreateSubKey(Uninstall + Codes[i]).Close();
+				}
 		}
 
 		Process StartUbtService()
@@ -67,8 +80,11 @@ namespace UninstallAllPlugins.Tests
 				hive.DeleteSubKeyTree(Tree, false);
 				hive.DeleteSubKeyTree(Sibling, false);
 			}
+			foreach (string code in Codes)
+				Registry.LocalMachine.DeleteSubKeyTree(Uninstall + code, false);
 			if (Directory.Exists(Folder))
 				Directory.Delete(Folder, true);
+			File.Delete(Unit);
 		}
 
 		[Fact]
@@ -103,6 +119,30 @@ namespace UninstallAllPlugins.Tests
 				Assert.True(Exists(hive, Sibling));
 			}
 			Assert.False(Directory.Exists(Folder));
+		}
+
+		[Fact]
+		public void PluginsAreUninstalledButTheSkippedOne()
+		{
+			Seed(0);
+			SeedPlugins();
+			string output = Run();
+			for (int i = 0; i < 2; i++)
+			{
+				Assert.Contains("msiexec /X " + Codes[i] + " /q", output);
+				Assert.False(Exists(Registry.LocalMachine, Uninstall + Codes[i]));
+			}
+			Assert.DoesNotContain(Codes[2], output);
+			Assert.True(Exists(Registry.LocalMachine, Uninstall + Codes[2]));
+		}
+
+		[Fact]
+		public void PluginsStayWhileUEIPSvcIsInstalled()
+		{
+			Seed(0);
+			SeedPlugins();
+			File.WriteAllText(Unit, "");
+			Assert.DoesNotContain("msiexec", Run());
 		}
 	}
 }
