@@ -18,6 +18,7 @@ namespace UninstallAllPlugins.Tests
 		static readonly RegistryKey[] Hives = { Registry.LocalMachine, Registry.CurrentUser };
 		static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OEM", "User Experience Improvement Program");
 		static readonly string LogFile = Path.Combine(Folder, "Logs", "log.txt");
+		static readonly string UbtServicePath = Path.Combine(Path.GetTempPath(), "UBTService");
 		Process ubtService;
 
 		static void Seed(int note)
@@ -45,9 +46,8 @@ namespace UninstallAllPlugins.Tests
 
 		Process StartUbtService()
 		{
-			string path = Path.Combine(Path.GetTempPath(), "UBTService");
-			File.Copy("/bin/sleep", path, true);
-			return ubtService = Process.Start(path, "60");
+			File.Copy("/bin/sleep", UbtServicePath, true);
+			return ubtService = Process.Start(UbtServicePath, "60");
 		}
 
 		static string Run()
@@ -85,6 +85,7 @@ namespace UninstallAllPlugins.Tests
 			if (Directory.Exists(Folder))
 				Directory.Delete(Folder, true);
 			File.Delete(Unit);
+			File.Delete(UbtServicePath);
 		}
 
 		[Fact]
