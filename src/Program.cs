@@ -136,6 +136,7 @@ namespace UninstallAllPlugins
 						RemoveRegUninstall(strPid);
 					}
  				}
+				rk.Close();
 			}
 			catch (Exception ex)
 			{
@@ -149,6 +150,7 @@ namespace UninstallAllPlugins
 				RegistryKey registryKeyLocal = Registry.LocalMachine;
 				registryKeyLocal = registryKeyLocal.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true);
                 registryKeyLocal.DeleteSubKeyTree(strPid, false);
+				registryKeyLocal.Close();
 			}
 			catch(Exception ex)
 			{
@@ -165,6 +167,7 @@ namespace UninstallAllPlugins
 				// key makes OpenSubKey return null and the call throw, which the empty catch
 				// absorbs.
 				rk.DeleteSubKeyTree("User Experience Improvement Program", false);
+				rk.Close();
 			}
 			catch
 			{
