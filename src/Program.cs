@@ -26,7 +26,6 @@ namespace UninstallAllPlugins
 			Process[] processUbtSvc = Process.GetProcessesByName("UBTService");
 			foreach (Process p in processUbtSvc)
 			{
-                string vm=p.StartInfo.WorkingDirectory;
 				p.Kill();
 				System.Threading.Thread.Sleep(3000);
 			}
