@@ -112,8 +112,7 @@ namespace UninstallAllPlugins
 				rk = rk.OpenSubKey("SOFTWARE\\OEM\\User Experience Improvement Program\\Plugin\\Installed");
 				string[] strPlugins = rk.GetValueNames();
 				ProcessStartInfo psi = new ProcessStartInfo();
-				string strPath = Environment.SystemDirectory + "\\msiexec.exe";
-				psi.FileName = strPath;
+				psi.FileName = Environment.SystemDirectory + "\\msiexec.exe";
 				foreach (string strValueName in strPlugins)
 				{
 					string strPid = (string)rk.GetValue(strValueName);
