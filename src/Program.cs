@@ -45,12 +45,12 @@ namespace UninstallAllPlugins
             try
             {
                 string path = @"OEM\User Experience Improvement Program\";
-                string logFilePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                string remainFolderPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     path);
                 // The existence check avoids an exception for an absent folder; the recursive
                 // delete removes all contents, and any locked file aborts it silently.
-                if (Directory.Exists(logFilePath))
-                    Directory.Delete(logFilePath, true);
+                if (Directory.Exists(remainFolderPath))
+                    Directory.Delete(remainFolderPath, true);
 
 
             }
